@@ -11,6 +11,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using Ralnono.Assistant;
 
 internal sealed class StudioWindow : Form {
 	private readonly TextBox address;
