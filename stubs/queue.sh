@@ -6,10 +6,11 @@
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
 port=${QUEUE_PORT:-8443}
-# A self-signed certificate for localhost, made trusted for Mono's HttpClient.
+# A self-signed certificate for localhost, made trusted for Mono's HttpClient; its subject is new
+# each time, since Mono's store names a certificate by the hash of its subject.
 mkdir -p "$here/cert"
 if ! openssl x509 -checkend 86400 -noout -in "$here/cert/cert.pem" >/dev/null 2>&1; then
-    openssl req -x509 -newkey rsa:2048 -nodes -subj /CN=localhost -addext subjectAltName=DNS:localhost,IP:127.0.0.1 \
+    openssl req -x509 -newkey rsa:2048 -nodes -subj "/CN=localhost/O=stand-in $(date +%s)" -addext subjectAltName=DNS:localhost,IP:127.0.0.1 \
         -keyout "$here/cert/key.pem" -out "$here/cert/cert.pem" -days 30 2>/dev/null
 fi
 cert-sync --user "$here/cert/cert.pem" >/dev/null
