@@ -10,7 +10,7 @@ port=${QUEUE_PORT:-8443}
 # each time, since Mono's store names a certificate by the hash of its subject.
 mkdir -p "$here/cert"
 if ! openssl x509 -checkend 86400 -noout -in "$here/cert/cert.pem" >/dev/null 2>&1; then
-    openssl req -x509 -newkey rsa:2048 -nodes -subj "/CN=localhost/O=stand-in $(date +%s)" -addext subjectAltName=DNS:localhost,IP:127.0.0.1 \
+    openssl req -x509 -newkey rsa:2048 -nodes -subj "/CN=localhost/O=stand-in $(openssl rand -hex 8)" -addext subjectAltName=DNS:localhost,IP:127.0.0.1 \
         -keyout "$here/cert/key.pem" -out "$here/cert/cert.pem" -days 30 2>/dev/null
 fi
 cert-sync --user "$here/cert/cert.pem" >/dev/null
