@@ -7,10 +7,10 @@
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
 app=studio-app-$$ dms=studio-dms-$$
-cleanup() { kill $server 2>/dev/null; ip netns del $app; ip netns del $dms; }
-ip netns add $app && ip netns add $dms || exit 1
 server=
+cleanup() { kill $server 2>/dev/null; ip netns del $app 2>/dev/null; ip netns del $dms 2>/dev/null; }
 trap cleanup EXIT
+ip netns add $app && ip netns add $dms || exit 1
 ip link add studio$$a type veth peer name studio$$d
 ip link set studio$$a netns $app
 ip link set studio$$d netns $dms
