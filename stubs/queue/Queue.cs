@@ -57,7 +57,7 @@ app.Map("/wp-admin/admin-post.php", async (HttpContext context) =>
                 if (job.Received == job.Bytes)
                 {
                     job.State = Fingerprint(upload) == job.Fingerprint ? "queued" : "error";
-                    if (job.State == "queued") _ = Convert(job, upload);
+                    if (job.State == "queued") _ = RunConversion(job, upload);
                 }
                 return Reply(new { received = job.Received });
             }
@@ -76,7 +76,7 @@ app.Map("/wp-admin/admin-post.php", async (HttpContext context) =>
 });
 
 // The plain stand-in for the converter: the conversion only rises in steps.
-async Task Convert(Job job, string upload)
+async Task RunConversion(Job job, string upload)
 {
     await Task.Delay(1000);
     for (int percent = 0; percent < 100; percent += 25)
@@ -101,7 +101,7 @@ static string Fingerprint(string path)
     var block = new byte[4 * 1024 * 1024];
     int filled;
     while ((filled = input.ReadAtLeast(block, block.Length, false)) > 0) hashes.Write(SHA256.HashData(block.AsSpan(0, filled)));
-    return System.Convert.ToHexStringLower(SHA256.HashData(hashes.ToArray()));
+    return Convert.ToHexStringLower(SHA256.HashData(hashes.ToArray()));
 }
 
 app.Run();
