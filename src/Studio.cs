@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -148,7 +149,7 @@ internal sealed class StudioQueue : IDisposable
 
     public async Task<object[]> ListJobs()
     {
-        return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Cast<object>((System.Collections.IEnumerable)(await Request("list"))));
+        return ((System.Collections.IEnumerable)await Request("list")).Cast<object>().ToArray();
     }
 
     public async Task Download(string id, string destination)
