@@ -197,20 +197,20 @@ internal sealed class StudioWindow : Form {
 	/// </summary>
 	private void SyncFolder() { if (busy) return; Run(async queue => {
 		var found = await Task.Run(() => inbox.Scan(Collect(new[] { inbox.Path })));
-		var uploaded = new List<string>();
+		var failed = new List<string>();
 		if (found.Count > 0) {
 			int chunk = await queue.ChunkSize();
 			foreach (var item in found) {
 				// A file is confirmed to the inbox only after its upload succeeds, so a failed
 				// file is offered again on a later scan.
 				try { var file = item; await queue.Upload(file.Key, "hls", chunk, percent => status.Text = "Enviando a HLS · " + Path.GetFileName(file.Key) + " · " + percent + "%"); inbox.Confirm(item); }
-				catch (Exception ex) { uploaded.Add(Path.GetFileName(item.Key) + " · " + ex.GetBaseException().Message); }
+				catch (Exception ex) { failed.Add(Path.GetFileName(item.Key) + " · " + ex.GetBaseException().Message); }
 			}
 		}
 		// Jobs are refreshed after any upload, and otherwise at most every 10 seconds even though
 		// the timer ticks every 5.
 		if (found.Count > 0 || DateTime.UtcNow >= nextSyncRefresh) { nextSyncRefresh = DateTime.UtcNow.AddSeconds(10); await RefreshJobs(queue); }
-		status.Text = uploaded.Count == 0 ? "Vigilando para HLS · " + inbox.Path : "Se reintentará la subida · " + uploaded[0];
+		status.Text = failed.Count == 0 ? "Vigilando para HLS · " + inbox.Path : "Se reintentará la subida · " + failed[0];
 	}); }
 
 	private static IEnumerable<string> Collect(IEnumerable<string> paths) {
