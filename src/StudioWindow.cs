@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -203,7 +202,7 @@ internal sealed class StudioWindow : Form {
 			foreach (var item in found) {
 				// A file is confirmed to the inbox only after its upload succeeds, so a failed
 				// file is offered again on a later scan.
-				try { var file = item; await queue.Upload(file.Key, "hls", chunk, percent => status.Text = "Enviando a HLS · " + Path.GetFileName(file.Key) + " · " + percent + "%"); inbox.Confirm(item); }
+				try { await queue.Upload(item.Key, "hls", chunk, percent => status.Text = "Enviando a HLS · " + Path.GetFileName(item.Key) + " · " + percent + "%"); inbox.Confirm(item); }
 				catch (Exception ex) { failed.Add(Path.GetFileName(item.Key) + " · " + ex.GetBaseException().Message); }
 			}
 		}
