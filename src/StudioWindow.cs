@@ -167,12 +167,12 @@ internal sealed class StudioWindow : Form {
 	}
 
 	private sealed class DiscoveredServer {
-		public readonly Uri Address; private readonly string model;
-		public DiscoveredServer(Uri address, string manufacturer, string model) { Address = address; this.model = (manufacturer + " " + model).Trim(); }
+		public readonly Uri Address; private readonly string label;
+		public DiscoveredServer(Uri address, string manufacturer, string model) { Address = address; label = (manufacturer + " " + model).Trim(); }
 		/// <summary>
 		/// Falls back to the product name when the reply carried neither manufacturer nor model.
 		/// </summary>
-		public override string ToString() { return (model.Length == 0 ? "RALNONO DMS" : model) + "  ·  " + Address.Authority; }
+		public override string ToString() { return (label.Length == 0 ? "RALNONO DMS" : label) + "  ·  " + Address.Authority; }
 	}
 
 	private void PickFolder() {
